@@ -121,7 +121,7 @@ namespace SelviVio
                     return;
                 }
 
-                RunElevated(Path.Combine(installerExtractPath,"setup.exe"));
+                RunElevated(Path.Combine(installerExtractPath,"Setup.exe"));
             }
             catch (Exception)
             {
