@@ -29,10 +29,9 @@ namespace Autodesk.RevitAddIns
             string installed = Environment.GetEnvironmentVariable("REVIT_INSTALLED") ?? String.Empty;
             foreach (string year in installed.Split(','))
             {
-                string versionName = "Revit" + year.Trim();
-                if (Enum.IsDefined(typeof(RevitVersion), versionName))
+                if (Enum.TryParse("Revit" + year.Trim(), out RevitVersion version))
                 {
-                    products.Add(new RevitProduct() { Version = (RevitVersion)Enum.Parse(typeof(RevitVersion), versionName) });
+                    products.Add(new RevitProduct() { Version = version });
                 }
             }
             return products;
