@@ -104,9 +104,9 @@ namespace SelviVio
         {
             try
             {
-                string installerExtractPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "SelviVio", "RevitInstaller");
+                string installerExtractPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelviVio", "RevitInstaller");
 
-                // extract the installer to the shared documents folder
+                // extract the installer to the user's own local application data folder, which other users cannot change
                 bool success = ExtractInstaller(installerExtractPath);
                 if (!success)
                 {

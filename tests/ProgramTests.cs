@@ -31,11 +31,11 @@ namespace SuperBootStrapper.Tests
         }
 
         [Fact]
-        public void StartInstallProcess_ExtractsEmbeddedInstallerUnderWorkingFolder()
+        public void StartInstallProcess_ExtractsEmbeddedInstallerUnderUsersOwnFolder()
         {
-            string previousFolder = Directory.GetCurrentDirectory();
+            string previousDataFolder = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             string folder = NewTempFolder();
-            Directory.SetCurrentDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
             try
             {
                 Call("StartInstallProcess");
@@ -45,7 +45,7 @@ namespace SuperBootStrapper.Tests
             }
             finally
             {
-                Directory.SetCurrentDirectory(previousFolder);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataFolder);
             }
         }
 
