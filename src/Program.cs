@@ -33,7 +33,6 @@ namespace SelviVio
                 var allRevitProducts = RevitProductUtility.GetAllInstalledRevitProducts();
                 bool foundOneValidInstall = false;
                 bool ignoreRemainingChecks = false;
-                List<int> instancesRunningPIDs = new List<int>();
                 foreach (var product in allRevitProducts)
                 {
                     if (supportedRevitVersions.Contains(product.Version))
@@ -87,7 +86,7 @@ namespace SelviVio
         }
         static bool CheckRevitVersionsRunning(List<int> versions)
         {
-            var revitInstances = Process.GetProcessesByName("Revit").ToList()
+            var revitInstances = Process.GetProcessesByName("Revit")
                 .Where(a => versions.Contains(a.MainModule.FileVersionInfo.ProductMajorPart)).Select(a => a.MainModule.FileVersionInfo)
                 .ToList();
 
